@@ -90,7 +90,7 @@ namespace EnhancedVanillaWeapons
         /// <summary>
         /// Turns the configured percentage into a multiplier for the animator speed.
         /// </summary>
-        private static float AttackSpeedFactor => 1 + Plugin.VeilAttackSpeedPercent.Value / 100;
+        private static float AttackSpeedFactor => 1 + Plugin.VeilAttackSpeedPercent.Value / 100f;
 
         // ----- swing tracking -------------------------------------------
 
@@ -170,7 +170,7 @@ namespace EnhancedVanillaWeapons
             // The shared template is rewritten on every start so changed settings apply to the
             // next veil.
             s_veilTemplate.m_ttl = duration;
-            s_veilTemplate.m_speedModifier = Plugin.VeilMoveSpeedPercent.Value / 100;
+            s_veilTemplate.m_speedModifier = Plugin.VeilMoveSpeedPercent.Value / 100f;
             s_veilTemplate.m_tooltip = $"Mistwalker attacks +{Plugin.VeilAttackSpeedPercent.Value}% faster.\n" +
                                        "Every Mistwalker hit leaves a ghost that bursts in frost.";
 
@@ -517,7 +517,7 @@ namespace EnhancedVanillaWeapons
                     {
                         look.NextAfterimage = Time.time + TrailInterval;
                         look.LastAfterimage = player.transform.position;
-                        Afterimages.Spawn(player, TrailOpacity * phase);
+                        Afterimages.Spawn(player, TrailOpacity * phase, 0f, TrailFadeSeconds);
                     }
                 }
 
