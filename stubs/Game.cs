@@ -610,7 +610,10 @@ public class Character : MonoBehaviour
     protected ZNetView m_nview;
     protected SEMan m_seman;
     protected Vector3 m_lookDir = Vector3.forward;
+    // The height a fall began at; the stand-in has no falls to punish.
+#pragma warning disable CS0169
     private float m_maxAirAltitude;
+#pragma warning restore CS0169
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
@@ -769,6 +772,8 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
 
+    public float m_maxStamina = 100f;
+    public float m_staminaRegen = 20f;
     public float m_stamina = 100f;
     public float m_eitr = 100f;
     public float m_maxEitr = 100f;
@@ -797,6 +802,7 @@ public class Player : Humanoid
     protected override void Update()
     {
         base.Update();
+        m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * Time.deltaTime);
         if (this == m_localPlayer)
         {
             SetMouseLook(Vector2.zero);
