@@ -30,7 +30,7 @@ namespace Example
             Console = game.AddComponent<Terminal>();
             GameObject ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") };
             BoxCollider box = ground.AddComponent<BoxCollider>();
-            box.size = new Vector3(400f, 1f, 400f);
+            box.size = new Vector3(5000f, 1f, 5000f);
             box.center = Vector3.down * 0.5f;
             new GameObject("GameCamera").AddComponent<GameCamera>();
         }
