@@ -629,7 +629,7 @@ public class Character : MonoBehaviour
 
     private void OnDestroy() => s_characters.Remove(this);
 
-    protected virtual void Update() => m_seman.Update(Time.deltaTime);
+    protected virtual void FixedUpdate() => m_seman.Update(Time.deltaTime);
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -757,9 +757,9 @@ public class Humanoid : Character
         return true;
     }
 
-    protected override void Update()
+    protected override void FixedUpdate()
     {
-        base.Update();
+        base.FixedUpdate();
         m_currentAttack?.Update(Time.deltaTime);
         if (m_currentAttack != null && m_currentAttack.IsDone())
         {
@@ -799,9 +799,8 @@ public class Player : Humanoid
         }
     }
 
-    protected override void Update()
+    private void Update()
     {
-        base.Update();
         m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * Time.deltaTime);
         if (this == m_localPlayer)
         {

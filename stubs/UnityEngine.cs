@@ -289,14 +289,15 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_objects = new List<GameObject>();
         internal static readonly List<(float Due, Object Target)> s_destroys = new List<(float, Object)>();
 
-        /// <summary>Advances the clock by one frame, calls Update and LateUpdate on every live,
-        /// enabled behaviour, then runs the destroys that have come due.</summary>
+        /// <summary>Advances the clock by one frame, calls FixedUpdate (one physics step a frame),
+        /// Update and LateUpdate on every live, enabled behaviour, then runs the destroys that have
+        /// come due.</summary>
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            foreach (string message in new[] { "Update", "LateUpdate" })
+            foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
             {
                 foreach (Behaviour behaviour in s_objects.Where(o => o.activeInHierarchy).SelectMany(o => o.m_components)
                     .OfType<MonoBehaviour>().ToArray())
