@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
+using System.Runtime.CompilerServices;
 using EnhancedVanillaWeapons;
 using Example;
 using UnityEngine;
@@ -22,6 +22,10 @@ namespace Tests
         public static readonly string LoadLog;
         public static readonly Player Player;
         private static int s_arenas;
+
+        /// <summary>Loads the world before any test touches the plug-in's settings.</summary>
+        [ModuleInitializer]
+        internal static void Load() => RuntimeHelpers.RunClassConstructor(typeof(Game).TypeHandle);
 
         static Game()
         {
