@@ -32,18 +32,7 @@ namespace Tests
             Directory.CreateDirectory(ConfigFolder);
             File.WriteAllText(ConfigFile,
                 "[Skoll and Hati]\nShadowStrikeEitrCost = 30\nShadowStrikeRangeMeters = 99\n\n[Mistwalker]\nMistwalkersVeilEnabled = false\n");
-            TextWriter console = Console.Out;
-            StringWriter log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                Scene.LoadPlugin(ConfigFolder);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            LoadLog = log.ToString();
+            LoadLog = Logged(() => Scene.LoadPlugin(ConfigFolder));
             Scene.BuildWorld();
             Player = Scene.SpawnPlayer(Vector3.zero);
         }
@@ -72,6 +61,23 @@ namespace Tests
             bool started = Player.StartAttack(null, secondary);
             Scene.StepUntilAttackEnds(Player);
             return started;
+        }
+
+        /// <summary>What the plug-in logs while the action runs.</summary>
+        public static string Logged(Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
         }
 
         public static string Tooltip(string prefab) =>

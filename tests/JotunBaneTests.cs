@@ -19,13 +19,20 @@ namespace Tests
             Character enemy = Game.Enemy(at + Vector3.forward * 1.5f);
             Character near = Game.Enemy(at + new Vector3(3f, 0f, 3f));
             float pool = 0f;
-            for (int hit = 1; hit <= 3; hit++)
+            Plugin.LogBane.Value = true;
+            string log = Game.Logged(() =>
             {
-                Assert.True(Game.Attack(false));
-                Assert.Equal(hit, JotunBane.GetStacks(enemy));
-                Assert.True(DamageLeft(Poison(enemy)) > pool);
-                pool = DamageLeft(Poison(enemy));
-            }
+                for (int hit = 1; hit <= 3; hit++)
+                {
+                    Assert.True(Game.Attack(false));
+                    Assert.Equal(hit, JotunBane.GetStacks(enemy));
+                    Assert.True(DamageLeft(Poison(enemy)) > pool);
+                    pool = DamageLeft(Poison(enemy));
+                }
+            });
+            Plugin.LogBane.Value = false;
+            // The third stack is announced once.
+            Assert.Single(log.Split('\n'), line => line.Contains("Jotun Bane: Enemy ready at 3 stacks"));
             int ruptures = JotunBane.Ruptures, full = JotunBane.FullRuptures;
             float health = enemy.GetHealth();
 
