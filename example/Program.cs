@@ -12,11 +12,7 @@ Character greyling = Scene.SpawnEnemy("Greyling", new Vector3(0f, 0f, 8f), -Vect
 Scene.Step(0.5f);
 Console.WriteLine("Config file: " + Path.Combine(configFolder, "Zenverel.EnhancedVanillaWeapons.cfg"));
 
-Console.WriteLine("> enhancedvanillaweapons");
-foreach (string line in Scene.Type("enhancedvanillaweapons"))
-{
-    Console.WriteLine(line);
-}
+PrintStatus();
 
 // Shadow Strike: the knife's secondary attack on an enemy eight metres ahead.
 Console.WriteLine();
@@ -27,10 +23,7 @@ Console.WriteLine($"Player at {player.transform.position}, {greyling.m_name} at 
 Console.WriteLine("Secondary attack started: " + player.StartAttack(null, true));
 Scene.StepUntilAttackEnds(player);
 Console.WriteLine($"Player at {player.transform.position}, {greyling.m_name} has {greyling.GetHealth():0} health, eitr {player.m_eitr:0}");
-foreach (string line in Scene.Type("enhancedvanillaweapons"))
-{
-    Console.WriteLine(line);
-}
+PrintStatus();
 
 // Jotun Bane: three primary hits on one enemy with a second one standing near, then the rupture.
 Console.WriteLine();
@@ -54,10 +47,7 @@ player.StartAttack(null, true);
 Scene.StepUntilAttackEnds(player);
 Scene.Step(0.1f);
 PrintBane("After the rupture");
-foreach (string line in Scene.Type("enhancedvanillaweapons"))
-{
-    Console.WriteLine(line);
-}
+PrintStatus();
 
 // Mistwalker's Veil: a landed secondary hit veils the player, a veiled swing leaves a ghost that bursts.
 Console.WriteLine();
@@ -84,7 +74,14 @@ Scene.Step(Plugin.VeilBurstDelaySeconds.Value);
 PrintVeil("After the burst delay");
 Scene.Step(Plugin.VeilDurationSeconds.Value);
 PrintVeil("After the veil");
-foreach (string line in Scene.Type("enhancedvanillaweapons"))
+PrintStatus();
+
+// What the status command answers, as typed into the game's console.
+static void PrintStatus()
 {
-    Console.WriteLine(line);
+    Console.WriteLine("> enhancedvanillaweapons");
+    foreach (string line in Scene.Type("enhancedvanillaweapons"))
+    {
+        Console.WriteLine(line);
+    }
 }

@@ -130,7 +130,7 @@ namespace BepInEx.Configuration
             get => m_value;
             set
             {
-                m_value = (T)(Description.AcceptableValues?.Clamp(value) ?? value);
+                Boxed = value;
                 File.Save();
             }
         }
