@@ -28,8 +28,7 @@ PrintStatus();
 // Jotun Bane: three primary hits on one enemy with a second one standing near, then the rupture.
 Console.WriteLine();
 Console.WriteLine("== Jotun Bane ==");
-player.transform.SetPositionAndRotation(new Vector3(20f, 0f, 0f), Quaternion.identity);
-player.SetLookDir(Vector3.forward, 0f);
+Scene.Place(player, new Vector3(20f, 0f, 0f), Vector3.forward);
 Character neck = Scene.SpawnEnemy("Neck", new Vector3(20f, 0f, 1.5f), -Vector3.forward);
 Character boar = Scene.SpawnEnemy("Boar", new Vector3(23f, 0f, 3f), -Vector3.forward);
 Scene.Equip(player, "AxeJotunBane");
@@ -52,8 +51,7 @@ PrintStatus();
 // Mistwalker's Veil: a landed secondary hit veils the player, a veiled swing leaves a ghost that bursts.
 Console.WriteLine();
 Console.WriteLine("== Mistwalker's Veil ==");
-player.transform.SetPositionAndRotation(new Vector3(40f, 0f, 0f), Quaternion.identity);
-player.SetLookDir(Vector3.forward, 0f);
+Scene.Place(player, new Vector3(40f, 0f, 0f), Vector3.forward);
 Character skeleton = Scene.SpawnEnemy("Skeleton", new Vector3(40f, 0f, 1.5f), -Vector3.forward);
 Character draugr = Scene.SpawnEnemy("Draugr", new Vector3(42.2f, 0f, 0.5f), -Vector3.forward);
 Scene.Equip(player, "SwordMistwalker");

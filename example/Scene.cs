@@ -56,7 +56,6 @@ namespace Example
         private static T Spawn<T>(string name, Vector3 at, Vector3 facing) where T : Character
         {
             GameObject root = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            root.transform.SetPositionAndRotation(at, Quaternion.LookRotation(facing));
             root.AddComponent<ZNetView>();
             CapsuleCollider body = root.AddComponent<CapsuleCollider>();
             body.radius = 0.4f;
@@ -72,9 +71,16 @@ namespace Example
             root.AddComponent<ZSyncAnimation>();
             T character = root.AddComponent<T>();
             character.m_name = name;
-            character.SetLookDir(facing, 0f);
+            Place(character, at, facing);
             visual.AddComponent<CharacterAnimEvent>();
             return character;
+        }
+
+        /// <summary>Stands the character at a spot, body and look turned the same way.</summary>
+        public static void Place(Character character, Vector3 at, Vector3 facing)
+        {
+            character.transform.SetPositionAndRotation(at, Quaternion.LookRotation(facing));
+            character.SetLookDir(facing, 0f);
         }
 
         public static void Equip(Humanoid character, string prefabName) =>

@@ -44,8 +44,7 @@ namespace Tests
             Scene.StepUntilAttackEnds(Player);
             Scene.Step(4f);
             Vector3 at = new Vector3(100f * ++s_arenas, 0f, 0f);
-            Player.transform.SetPositionAndRotation(at, Quaternion.identity);
-            Player.SetLookDir(Vector3.forward, 0f);
+            Scene.Place(Player, at, Vector3.forward);
             Player.m_stamina = Player.m_maxStamina;
             Player.m_eitr = Player.m_maxEitr;
             Scene.Equip(Player, weapon);
