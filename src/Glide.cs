@@ -139,12 +139,16 @@ namespace EnhancedVanillaWeapons
                 Vector3 spot;
                 Vector3 facing;
                 Vector3 shift = TargetShift(target);
-                // A new spot is searched only when the target has moved more than 0.5 m; otherwise
-                // the planned end shifted with the target is not used, and the player goes to the
-                // original spot.
+                // A new spot is searched only when the target has moved more than 0.5 m; otherwise,
+                // or when none is found, the planned end shifted with the target is used, where the
+                // glide itself ends.
                 if (shift.sqrMagnitude > 0.25f && ShadowStrike.TryFindSpotBehind(player, target, out spot, out facing))
                 {
                     s_end = spot;
+                }
+                else
+                {
+                    s_end += shift;
                 }
                 ShadowStrike.Teleport(player, s_end, target);
                 at = s_end;

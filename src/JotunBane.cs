@@ -315,7 +315,7 @@ namespace EnhancedVanillaWeapons
             float left = DamageLeft(poison);
             float pool = s_addPools * damage;
             // A weaker pool only replaces the running poison when that one is fresh.
-            if (pool < left && poison.m_ttl != PoisonSeconds)
+            if (pool < left && poison.GetRemaningTime() != PoisonSeconds)
             {
                 return false;
             }

@@ -27,6 +27,22 @@ namespace Tests
         }
 
         [Fact]
+        public void EnemyThatStepsAsideDuringTheGlideIsStillReachedFromBehind()
+        {
+            Vector3 at = Game.Arena(Knife);
+            Character enemy = Game.Enemy(at + Vector3.forward * 8f);
+
+            Assert.True(Game.Player.StartAttack(null, true));
+            Example.Scene.Step(0.1f);
+            Example.Scene.Place(enemy, enemy.transform.position + Vector3.right * 0.4f, -Vector3.forward);
+            Example.Scene.StepUntilAttackEnds(Game.Player);
+
+            // The arrival follows the step instead of snapping back to the spot planned at the press.
+            Assert.Equal(enemy.transform.position.x, Game.Player.transform.position.x, 2);
+            Assert.True(Game.Player.transform.position.z > enemy.transform.position.z + 0.5f);
+        }
+
+        [Fact]
         public void TooLittleEitrGivesTheOrdinarySecondaryAttack()
         {
             Vector3 at = Game.Arena(Knife);
