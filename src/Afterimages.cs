@@ -1,9 +1,4 @@
-using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace EnhancedVanillaWeapons

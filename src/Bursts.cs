@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace EnhancedVanillaWeapons

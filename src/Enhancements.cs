@@ -1,10 +1,5 @@
 using System;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using UnityEngine;
 
 namespace EnhancedVanillaWeapons
 {

@@ -71,11 +71,3 @@ namespace Jotunn.Managers
         public void AddConsoleCommand(ConsoleCommand cmd) => Terminal.s_commands[cmd.Name] = cmd.Run;
     }
 }
-
-namespace Jotunn.Extensions
-{
-    /// <summary>The library's extension methods; the code imports this namespace and calls none.</summary>
-    public static class GameObjectExtension
-    {
-    }
-}
