@@ -50,7 +50,7 @@ namespace EnhancedVanillaWeapons
         {
             GameObject visual = player.GetVisual();
             Material material = GetMaterial(player);
-            if ((UnityEngine.Object)visual == (UnityEngine.Object)null || (UnityEngine.Object)material == (UnityEngine.Object)null || alpha <= 0f)
+            if (visual == null || material == null || alpha <= 0f)
             {
                 return null;
             }
@@ -80,7 +80,7 @@ namespace EnhancedVanillaWeapons
                 // Visuals can carry skinned and static renderers at once.
                 if (source is SkinnedMeshRenderer skinned)
                 {
-                    if ((UnityEngine.Object)skinned.sharedMesh == (UnityEngine.Object)null)
+                    if (skinned.sharedMesh == null)
                     {
                         continue;
                     }
@@ -93,7 +93,7 @@ namespace EnhancedVanillaWeapons
                 else if (source is MeshRenderer)
                 {
                     MeshFilter filter = source.GetComponent<MeshFilter>();
-                    if ((UnityEngine.Object)filter == (UnityEngine.Object)null || (UnityEngine.Object)filter.sharedMesh == (UnityEngine.Object)null)
+                    if (filter == null || filter.sharedMesh == null)
                     {
                         continue;
                     }
@@ -146,7 +146,7 @@ namespace EnhancedVanillaWeapons
                 // example, with Hold 0.5 and Fade 0.15, age 0.575 gives 0.5.
                 float progress = (age - ghost.Hold) / ghost.Fade;
                 // A root destroyed elsewhere also ends the ghost, which frees its baked meshes.
-                if (progress >= 1f || (UnityEngine.Object)ghost.Root == (UnityEngine.Object)null)
+                if (progress >= 1f || ghost.Root == null)
                 {
                     Destroy(ghost);
                     s_ghosts.RemoveAt(i);
@@ -179,7 +179,7 @@ namespace EnhancedVanillaWeapons
             s_block.SetColor(TintColorId, new Color(Tint.r, Tint.g, Tint.b, alpha));
             foreach (Renderer renderer in ghost.Renderers)
             {
-                if ((UnityEngine.Object)renderer != (UnityEngine.Object)null)
+                if (renderer != null)
                 {
                     renderer.SetPropertyBlock(s_block);
                 }
@@ -190,12 +190,12 @@ namespace EnhancedVanillaWeapons
         {
             foreach (Mesh mesh in ghost.Baked)
             {
-                if ((UnityEngine.Object)mesh != (UnityEngine.Object)null)
+                if (mesh != null)
                 {
                     UnityEngine.Object.Destroy(mesh);
                 }
             }
-            if ((UnityEngine.Object)ghost.Root != (UnityEngine.Object)null)
+            if (ghost.Root != null)
             {
                 UnityEngine.Object.Destroy(ghost.Root);
             }
@@ -205,7 +205,7 @@ namespace EnhancedVanillaWeapons
         {
             // After a failed lookup, the method keeps returning null without searching again or
             // logging again.
-            if ((UnityEngine.Object)s_material != (UnityEngine.Object)null || s_materialMissing)
+            if (s_material != null || s_materialMissing)
             {
                 return s_material;
             }
@@ -214,17 +214,17 @@ namespace EnhancedVanillaWeapons
             // systems, including inactive ones. Shader.Find is used only as a fallback.
             foreach (ParticleSystemRenderer psr in player.GetComponentsInChildren<ParticleSystemRenderer>(true))
             {
-                if ((UnityEngine.Object)psr.sharedMaterial != (UnityEngine.Object)null && psr.sharedMaterial.shader.name == ShaderName)
+                if (psr.sharedMaterial != null && psr.sharedMaterial.shader.name == ShaderName)
                 {
                     shader = psr.sharedMaterial.shader;
                     break;
                 }
             }
-            if ((UnityEngine.Object)shader == (UnityEngine.Object)null)
+            if (shader == null)
             {
                 shader = Shader.Find(ShaderName);
             }
-            if ((UnityEngine.Object)shader == (UnityEngine.Object)null)
+            if (shader == null)
             {
                 s_materialMissing = true;
                 Plugin.Log.LogWarning($"Shader {ShaderName} not found (game update?); Mistwalker's Veil shows no afterimages.");

@@ -27,7 +27,7 @@ namespace EnhancedVanillaWeapons
         internal static void Send(Player player, float delay, Vector3 center)
         {
             ZNetView nview = player.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)nview != (UnityEngine.Object)null && nview.IsValid())
+            if (nview != null && nview.IsValid())
             {
                 nview.InvokeRPC(ZNetView.Everybody, BurstRpc, delay, center);
             }
@@ -35,7 +35,7 @@ namespace EnhancedVanillaWeapons
 
         private static void OnBurst(Player player, float delay, Vector3 center)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return;
             }
@@ -92,7 +92,7 @@ namespace EnhancedVanillaWeapons
             if (s_burst == null)
             {
                 Projectile projectile = ZNetScene.instance?.GetPrefab(FrostProjectile)?.GetComponent<Projectile>();
-                s_burst = (UnityEngine.Object)projectile != (UnityEngine.Object)null ? projectile.m_hitEffects : new EffectList();
+                s_burst = projectile != null ? projectile.m_hitEffects : new EffectList();
             }
             float burstScale = BurstSparkleScale * strength;
             bool spawned = false;
@@ -102,7 +102,7 @@ namespace EnhancedVanillaWeapons
                 {
                     // Effects that contain an AudioSource are skipped, because the burst sound is
                     // played separately by ModSounds.
-                    if ((UnityEngine.Object)effect.m_prefab == (UnityEngine.Object)null || !effect.m_enabled || (UnityEngine.Object)effect.m_prefab.GetComponentInChildren<AudioSource>(true) != (UnityEngine.Object)null)
+                    if (effect.m_prefab == null || !effect.m_enabled || effect.m_prefab.GetComponentInChildren<AudioSource>(true) != null)
                     {
                         continue;
                     }
@@ -118,7 +118,7 @@ namespace EnhancedVanillaWeapons
 
         private static GameObject Scale(GameObject effect, float scale)
         {
-            if ((UnityEngine.Object)effect == (UnityEngine.Object)null)
+            if (effect == null)
             {
                 return null;
             }
@@ -134,7 +134,7 @@ namespace EnhancedVanillaWeapons
 
         private static void DropSmoke(GameObject burst)
         {
-            if ((UnityEngine.Object)burst == (UnityEngine.Object)null)
+            if (burst == null)
             {
                 return;
             }
@@ -142,7 +142,7 @@ namespace EnhancedVanillaWeapons
             {
                 // Smoke children are switched off, leaving only the sparkle; the root itself is
                 // never switched off.
-                if ((UnityEngine.Object)child != (UnityEngine.Object)burst.transform && child.name.StartsWith("smoke", StringComparison.OrdinalIgnoreCase))
+                if (child != burst.transform && child.name.StartsWith("smoke", StringComparison.OrdinalIgnoreCase))
                 {
                     child.gameObject.SetActive(false);
                 }
@@ -197,7 +197,7 @@ namespace EnhancedVanillaWeapons
             // strength-adjusted peak.
             s_flashes.Add(new Flash { Light = flash, Start = Time.time, Intensity = flash.intensity });
             // Without the mist material only the flash is shown.
-            if ((UnityEngine.Object)material == (UnityEngine.Object)null)
+            if (material == null)
             {
                 return;
             }
@@ -272,9 +272,9 @@ namespace EnhancedVanillaWeapons
                 float progress = (Time.time - flash.Start) / FlashSeconds;
                 // An expired flash is set to zero intensity, because the light object itself lives
                 // for 3 s.
-                if ((UnityEngine.Object)flash.Light == (UnityEngine.Object)null || progress >= 1f)
+                if (flash.Light == null || progress >= 1f)
                 {
-                    if ((UnityEngine.Object)flash.Light != (UnityEngine.Object)null)
+                    if (flash.Light != null)
                     {
                         flash.Light.intensity = 0f;
                     }
