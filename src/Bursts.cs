@@ -192,7 +192,7 @@ namespace EnhancedVanillaWeapons
             flash.color = FlashColor;
             flash.range = radius * 3f;
             flash.shadows = LightShadows.None;
-            flash.intensity = 4f * strength;
+            flash.intensity = FlashIntensity * strength;
             // The starting intensity is stored so the decay in Update scales from the
             // strength-adjusted peak.
             s_flashes.Add(new Flash { Light = flash, Start = Time.time, Intensity = flash.intensity });

@@ -166,7 +166,7 @@ namespace EnhancedVanillaWeapons
             // The start stays fixed while the other control points move with the target.
             Vector3 position = Curve(s_start, s_handle1 + shift, s_handle2 + shift, s_end + shift, t);
             // An extra hop peaking at 0.8 m halfway, zero at both ends.
-            position += Vector3.up * (3.2f * t * (1f - t));
+            position += Vector3.up * (4f * Lift * t * (1f - t));
             player.transform.position = position;
             Rigidbody body = player.GetComponent<Rigidbody>();
             if (body != null)

@@ -140,7 +140,7 @@ namespace EnhancedVanillaWeapons
             }
             // 0 at 3 stacks, 1 at 15; at 9 stacks weight is 0.5 and pitch is midway between 0.92
             // and 0.8, that is 0.86.
-            float weight = Mathf.InverseLerp(3f, 15f, stacks);
+            float weight = Mathf.InverseLerp(JotunBane.FullStacks, JotunBane.MaxStacks, stacks);
             float pitch = Mathf.Lerp(PopPitches[index], MaxStacksPitch, weight);
             PlayAt(s_popFull, position, PopVolumes[index], pitch);
             // At exactly 3 stacks only the single full pop plays.
@@ -175,7 +175,7 @@ namespace EnhancedVanillaWeapons
             }
             // Crossfades the two ready sounds: at 9 stacks each plays at half its own volume, and
             // at 15 only the max clip plays.
-            float weight = Mathf.InverseLerp(3f, 15f, stacks);
+            float weight = Mathf.InverseLerp(JotunBane.FullStacks, JotunBane.MaxStacks, stacks);
             if (weight < 1f)
             {
                 PlayAt(s_ready, position, ReadyVolume * (1f - weight), 1f);
