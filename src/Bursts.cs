@@ -201,7 +201,7 @@ namespace EnhancedVanillaWeapons
             {
                 return;
             }
-            Burst(root.transform, material, Vector3.down * RingLifetime, ParticleSystemShapeType.Circle, RingColor, Mathf.RoundToInt(RingPuffs * strength), RingLifetime, radius, RingSize, 2f, 0f, strength);
+            Burst(root.transform, material, Vector3.down * 0.9f, ParticleSystemShapeType.Circle, RingColor, Mathf.RoundToInt(RingPuffs * strength), RingLifetime, radius, RingSize, 2f, 0f, strength);
             Burst(root.transform, material, Vector3.down * 0.5f, ParticleSystemShapeType.Hemisphere, DomeColor, Mathf.RoundToInt(DomePuffs * strength), DomeLifetime, radius * DomeReach, DomeSize, 1.8f, -0.05f, strength);
         }
 
@@ -217,12 +217,12 @@ namespace EnhancedVanillaWeapons
             ParticleSystem.MainModule main = particles.main;
             main.loop = false;
             main.duration = 0.1f;
-            main.startLifetime = new ParticleSystem.MinMaxCurve(lifetime * DomeReach, lifetime);
+            main.startLifetime = new ParticleSystem.MinMaxCurve(lifetime * 0.85f, lifetime);
             // Because the slow-down curve averages about a fifth of full speed, this base speed
             // carries the puffs roughly the full reach over their lifetime. For example, a reach
             // of 4 and a lifetime of 0.9 give 4 / 0.18 ≈ 22.
             float speed = reach / (lifetime * FalloffAverage);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(speed * DomeReach, speed * 1.05f);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(speed * 0.85f, speed * 1.05f);
             main.startSize = size;
             main.startColor = new Color(color.r, color.g, color.b, color.a * Mathf.Lerp(0.7f, 1f, strength));
             main.gravityModifier = gravity;
@@ -246,7 +246,7 @@ namespace EnhancedVanillaWeapons
                 shape.arc = 360f;
             }
             // Fast at first so the burst reaches full size in a blink, then slowing down to a halt.
-            AnimationCurve slowDown = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.15f, FlashSeconds), new Keyframe(0.5f, 0.08f), new Keyframe(1f, 0f));
+            AnimationCurve slowDown = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.15f, 0.35f), new Keyframe(0.5f, 0.08f), new Keyframe(1f, 0f));
             ParticleSystem.VelocityOverLifetimeModule velocity = particles.velocityOverLifetime;
             velocity.enabled = true;
             velocity.speedModifier = new ParticleSystem.MinMaxCurve(1f, slowDown);
