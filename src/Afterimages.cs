@@ -54,7 +54,7 @@ namespace EnhancedVanillaWeapons
             {
                 return null;
             }
-            Ghost root = new Ghost
+            Ghost ghost = new Ghost
             {
                 Root = new GameObject("EnhancedVanillaWeapons_Afterimage"),
                 Start = Time.time,
@@ -62,7 +62,7 @@ namespace EnhancedVanillaWeapons
                 Fade = Mathf.Max(0.05f, fade),
                 Alpha = alpha
             };
-            root.Root.transform.position = player.GetCenterPoint();
+            ghost.Root.transform.position = player.GetCenterPoint();
             // The shared list is cleared and refilled on every call to avoid allocating a new
             // array each spawn.
             s_sources.Clear();
@@ -104,7 +104,7 @@ namespace EnhancedVanillaWeapons
                     continue;
                 }
                 GameObject part = new GameObject("Part");
-                part.transform.SetParent(root.Root.transform, false);
+                part.transform.SetParent(ghost.Root.transform, false);
                 // Parts are placed in world space with the root only as a container, so each part
                 // matches its source even though the root sits at the center point.
                 part.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
@@ -122,17 +122,17 @@ namespace EnhancedVanillaWeapons
                 ghostRenderer.sharedMaterials = materials;
                 ghostRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 ghostRenderer.receiveShadows = false;
-                root.Renderers.Add(ghostRenderer);
+                ghost.Renderers.Add(ghostRenderer);
                 if (baked)
                 {
-                    root.Baked.Add(mesh);
+                    ghost.Baked.Add(mesh);
                 }
             }
             // The initial alpha is applied at once, so the ghost does not render with the material
             // default for its first frame.
-            Apply(root, root.Alpha);
-            s_ghosts.Add(root);
-            return root.Root;
+            Apply(ghost, ghost.Alpha);
+            s_ghosts.Add(ghost);
+            return ghost.Root;
         }
 
         internal static void Update()
