@@ -136,13 +136,11 @@ namespace EnhancedVanillaWeapons
             // it was when the windup began, and let the swing's catch-up close whatever gap is left.
             if (target != null && !player.IsDead())
             {
-                Vector3 spot;
-                Vector3 facing;
                 Vector3 shift = TargetShift(target);
                 // A new spot is searched only when the target has moved more than 0.5 m; otherwise,
                 // or when none is found, the planned end shifted with the target is used, where the
                 // glide itself ends.
-                if (shift.sqrMagnitude > 0.25f && ShadowStrike.TryFindSpotBehind(player, target, out spot, out facing))
+                if (shift.sqrMagnitude > 0.25f && ShadowStrike.TryFindSpotBehind(player, target, out Vector3 spot, out _))
                 {
                     s_end = spot;
                 }
