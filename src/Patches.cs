@@ -113,7 +113,7 @@ namespace EnhancedVanillaWeapons
         }
     }
 
-    /// <summary>Drive per-hit effects at each hit window key on the Strike animation.</summary>
+    /// <summary>Holds the strike's windup while the glide runs, then hurries it to the stab.</summary>
     [HarmonyPatch(typeof(Attack), nameof(Attack.Update))]
     internal static class AttackUpdatePatch
     {
@@ -123,7 +123,7 @@ namespace EnhancedVanillaWeapons
         }
     }
 
-    /// <summary>Frame-perfect primary-attack combo continuation while Strike is live.</summary>
+    /// <summary>Readies the stab before its hit is dealt and tallies it as a hit or a miss afterwards.</summary>
     [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger))]
     internal static class AttackTriggerPatch
     {
@@ -142,7 +142,7 @@ namespace EnhancedVanillaWeapons
         }
     }
 
-    /// <summary>Count landed hits during a live combo.</summary>
+    /// <summary>Gives the stab its backstab bonus and notes whether it struck the target.</summary>
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
     internal static class DamagePatch
     {
@@ -152,7 +152,7 @@ namespace EnhancedVanillaWeapons
         }
     }
 
-    /// <summary>A weapon switch mid-combo ends the combo.</summary>
+    /// <summary>A strike that stops, however it ends, ends the glide.</summary>
     [HarmonyPatch(typeof(Attack), nameof(Attack.Stop))]
     internal static class AttackStopPatch
     {
