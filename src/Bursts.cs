@@ -250,16 +250,16 @@ namespace EnhancedVanillaWeapons
             ParticleSystem.VelocityOverLifetimeModule velocity = particles.velocityOverLifetime;
             velocity.enabled = true;
             velocity.speedModifier = new ParticleSystem.MinMaxCurve(1f, slowDown);
-            ParticleSystem.SizeOverLifetimeModule sol = particles.sizeOverLifetime;
-            sol.enabled = true;
-            sol.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.6f, 1f, growth));
-            ParticleSystem.ColorOverLifetimeModule col = particles.colorOverLifetime;
-            col.enabled = true;
+            ParticleSystem.SizeOverLifetimeModule sizeLife = particles.sizeOverLifetime;
+            sizeLife.enabled = true;
+            sizeLife.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.6f, 1f, growth));
+            ParticleSystem.ColorOverLifetimeModule colorLife = particles.colorOverLifetime;
+            colorLife.enabled = true;
             Gradient gradient = new Gradient();
             gradient.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.8f, 0.4f), new GradientAlphaKey(0f, 1f) });
-            col.color = gradient;
+            colorLife.color = gradient;
             particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
             child.SetActive(true);
         }

@@ -496,8 +496,8 @@ namespace EnhancedVanillaWeapons
                 if (look.Light != null) look.Light.intensity = LightIntensity * phase;
                 if (look.Mist != null)
                 {
-                    ParticleSystem.EmissionModule em = look.Mist.emission;
-                    em.rateOverTime = raising ? MistRate : 0;
+                    ParticleSystem.EmissionModule emission = look.Mist.emission;
+                    emission.rateOverTime = raising ? MistRate : 0;
                 }
 
                 UpdateBlade(player, vis, look, phase);
